@@ -3,9 +3,9 @@
  * queries against them, and performs writes and maintenance only after taking a consistent backup.
  * ScanAsync builds findings whose Path holds a database path wrapped by Encode. RunAsync unwraps
  * that path with Decode and sends the tool id to one static handler, and each handler rechecks the
- * file with Valid. Backup and restore share a naming rule: the Safe file stem, a dash and a
- * timestamp, in the Backups folder. ODBC work runs in a child PowerShell process that reads the
- * connection string and SQL from inherited environment variables.
+ * file with Valid. Backup and restore share a naming rule: the Safe file stem, a dash, a tag of
+ * the full path, a dash and a timestamp, in the Backups folder. ODBC work runs in a child
+ * PowerShell process that reads the connection string and SQL from inherited environment variables.
  */
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
@@ -48,7 +48,7 @@ s.Findings.Add(new Finding("Recovery","SQLite backups",Directory.Exists(Backups)
 /// ToolResult carrying the message, so callers never see a throw.
 /// </summary>
 public async Task<ToolResult> RunAsync(string toolId,Finding target,ForgeSettings settings,CancellationToken ct=default){try{var file=Decode(target?.Path);var sql=Sql(settings);return toolId switch{"create-sqlite"=>Create(settings.Root),"quick-check"=>Check(file,false),"integrity-check"=>Check(file,true),"foreign-key-check"=>ForeignKeys(file),"database-stats"=>Stats(file),"backup"=>Backup(file),"vacuum-into"=>VacuumInto(file),"schema-export"=>Schema(file),"json-export"=>Query(file,sql,"json"),"query-read"=>Query(file,sql,null),"export-csv"=>Query(file,sql,"csv"),"execute-write"=>Write(file,sql),"vacuum"=>Maintenance(file,"VACUUM"),"analyze"=>Maintenance(file,"ANALYZE"),"optimize"=>Maintenance(file,"PRAGMA optimize"),"wal-checkpoint"=>Maintenance(file,"PRAGMA wal_checkpoint(TRUNCATE)"),"restore-latest"=>Restore(file),"odbc-test"=>await Odbc("test",ct),"odbc-query"=>await Odbc("query",ct),"odbc-execute"=>await Odbc("execute",ct),_=>new ToolResult(false,"Unknown tool.",string.Empty)};}catch(Exception e){return new ToolResult(false,e.Message,string.Empty);}}
-static ToolResult Create(string root){if(string.IsNullOrWhiteSpace(root)||!Directory.Exists(root))return new ToolResult(false,"Configure an existing SQLite root folder first.",string.Empty);var path=Path.Combine(Path.GetFullPath(root),"databaseforge-new.db");if(File.Exists(path))return new ToolResult(false,"databaseforge-new.db already exists.",string.Empty);using var c=Open(path,false);using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA application_id=0x4A565246; PRAGMA user_version=1;";cmd.ExecuteNonQuery();return new ToolResult(true,"SQLite database created.",path);}
+static ToolResult Create(string root){if(string.IsNullOrWhiteSpace(root)||!Directory.Exists(root=Environment.ExpandEnvironmentVariables(root)))return new ToolResult(false,"Configure an existing SQLite root folder first.",string.Empty);var path=Path.Combine(Path.GetFullPath(root),"databaseforge-new.db");if(File.Exists(path))return new ToolResult(false,"databaseforge-new.db already exists.",string.Empty);using var c=Open(path,false);using var cmd=c.CreateCommand();cmd.CommandText="PRAGMA application_id=0x4A565246; PRAGMA user_version=1;";cmd.ExecuteNonQuery();return new ToolResult(true,"SQLite database created.",path);}
 /// <summary>
 /// At most 1000 result rows are collected. The check passes only when SQLite returns exactly one
 /// row reading ok; any other output is returned as the failure detail, one row per line.
@@ -73,10 +73,10 @@ static ToolResult Stats(string file){if(!Valid(file))return new ToolResult(false
 static ToolResult VacuumInto(string file){if(!Valid(file))return new ToolResult(false,"Select a SQLite database finding first.",string.Empty);Directory.CreateDirectory(Exports);var output=Path.Combine(Exports,Safe(Path.GetFileNameWithoutExtension(file))+"-compact-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".db");using var c=Open(file,true);using var cmd=c.CreateCommand();cmd.CommandText="VACUUM INTO $output";cmd.Parameters.AddWithValue("$output",output);cmd.ExecuteNonQuery();return new ToolResult(true,"Compact SQLite clone created without replacing the live database.",output);}
 /// <summary>
 /// The millisecond timestamp keeps repeated backups of one database distinct, and the
-/// stem-dash-timestamp name is what Restore searches for. BackupDatabase copies a consistent
+/// BackupPrefix-timestamp name is what Restore searches for. BackupDatabase copies a consistent
 /// snapshot from the read-only source into a destination created in ReadWriteCreate mode.
 /// </summary>
-static ToolResult Backup(string file){if(!Valid(file))return new ToolResult(false,"Select a SQLite database finding first.",string.Empty);Directory.CreateDirectory(Backups);var name=Safe(Path.GetFileNameWithoutExtension(file))+"-"+DateTime.Now.ToString("yyyyMMdd-HHmmss-fff")+".db";var path=Path.Combine(Backups,name);using var source=Open(file,true);using var destination=Open(path,false);source.BackupDatabase(destination);return new ToolResult(true,"Consistent SQLite backup created.",path);}
+static ToolResult Backup(string file){if(!Valid(file))return new ToolResult(false,"Select a SQLite database finding first.",string.Empty);Directory.CreateDirectory(Backups);var name=BackupPrefix(file)+DateTime.Now.ToString("yyyyMMdd-HHmmss-fff")+".db";var path=Path.Combine(Backups,name);using var source=Open(file,true);using var destination=Open(path,false);source.BackupDatabase(destination);return new ToolResult(true,"Consistent SQLite backup created.",path);}
 /// <summary>
 /// Entries with NULL sql, such as automatic indexes, are excluded. Trailing semicolons are trimmed
 /// and one is re-added, so each statement ends with exactly one. Ordering by type then name makes
@@ -110,12 +110,12 @@ static ToolResult Write(string file,string sql){if(!Valid(file))return new ToolR
 /// </summary>
 static ToolResult Maintenance(string file,string command){if(!Valid(file))return new ToolResult(false,"Select a SQLite database finding first.",string.Empty);var backup=Backup(file);if(!backup.Success)return new ToolResult(false,command+" stopped because backup failed.",string.Empty);using var c=Open(file,false);using var cmd=c.CreateCommand();cmd.CommandText=command;cmd.ExecuteNonQuery();return new ToolResult(true,command+" completed after backup.",backup.Output);}
 /// <summary>
-/// Candidates are backups whose names start with the Safe stem and a dash, and the one with the
+/// Candidates are backups whose names start with this file's BackupPrefix, and the one with the
 /// newest last-write time wins. The live file is first copied to a timestamped .before-restore
 /// name. That copy does not overwrite, so an existing name within the same second throws and
 /// nothing is replaced. Only then is the backup copied over the live file.
 /// </summary>
-static ToolResult Restore(string file){if(!Valid(file))return new ToolResult(false,"Select a SQLite database finding first.",string.Empty);var dir=Backups;var prefix=Safe(Path.GetFileNameWithoutExtension(file))+"-";var files=Directory.Exists(dir)?Directory.EnumerateFiles(dir,prefix+"*.db").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault():null;if(files==null)return new ToolResult(false,"No matching DatabaseForge backup exists.",string.Empty);var preserved=file+".before-restore-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");File.Copy(file,preserved,false);File.Copy(files,file,true);return new ToolResult(true,"Latest backup restored; prior live file preserved beside it.",$"Restored: {files}{Environment.NewLine}Preserved: {preserved}");}
+static ToolResult Restore(string file){if(!Valid(file))return new ToolResult(false,"Select a SQLite database finding first.",string.Empty);var dir=Backups;var prefix=BackupPrefix(file);var files=Directory.Exists(dir)?Directory.EnumerateFiles(dir,prefix+"*.db").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault():null;if(files==null)return new ToolResult(false,"No matching DatabaseForge backup exists.",string.Empty);var preserved=file+".before-restore-"+DateTime.Now.ToString("yyyyMMdd-HHmmss");File.Copy(file,preserved,false);File.Copy(files,file,true);return new ToolResult(true,"Latest backup restored; prior live file preserved beside it.",$"Restored: {files}{Environment.NewLine}Preserved: {preserved}");}
 /// <summary>
 /// The connection string must be present before anything else is checked. Query mode applies the
 /// same ReadOnly rule as SQLite queries. Query and execute modes also require non-blank SQL, while
@@ -124,9 +124,9 @@ static ToolResult Restore(string file){if(!Valid(file))return new ToolResult(fal
 static async Task<ToolResult> Odbc(string mode,CancellationToken ct){if(string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("DATABASEFORGE_ODBC")))return new ToolResult(false,"Set DATABASEFORGE_ODBC in the process environment for this session.",string.Empty);var sql=Environment.GetEnvironmentVariable("DATABASEFORGE_SQL")??"";if(mode=="query"&&!ReadOnly(sql))return new ToolResult(false,"ODBC read query accepts SELECT, WITH, or EXPLAIN only.",string.Empty);if(mode!="test"&&string.IsNullOrWhiteSpace(sql))return new ToolResult(false,"Set DATABASEFORGE_SQL for this session.",string.Empty);
 // Each script reads $env:DATABASEFORGE_ODBC and $env:DATABASEFORGE_SQL inside the child process,
 // so neither value appears on the command line. Each script prints a compact JSON object with
-// success set. Query output goes through ConvertTo-Json with depth 5, and execute wraps the
-// statement in a provider transaction.
-var script=mode=="test"?"$c=[Data.Odbc.OdbcConnection]::new($env:DATABASEFORGE_ODBC);$c.Open();$v=$c.ServerVersion;$c.Close();@{success=$true;serverVersion=$v}|ConvertTo-Json -Compress":mode=="query"?"$c=[Data.Odbc.OdbcConnection]::new($env:DATABASEFORGE_ODBC);$c.Open();$q=$c.CreateCommand();$q.CommandText=$env:DATABASEFORGE_SQL;$a=New-Object Data.DataTable;$a.Load($q.ExecuteReader());$c.Close();@{success=$true;rows=$a.Rows.Count;data=$a}|ConvertTo-Json -Depth 5 -Compress":"$c=[Data.Odbc.OdbcConnection]::new($env:DATABASEFORGE_ODBC);$c.Open();$t=$c.BeginTransaction();$q=$c.CreateCommand();$q.Transaction=$t;$q.CommandText=$env:DATABASEFORGE_SQL;$n=$q.ExecuteNonQuery();$t.Commit();$c.Close();@{success=$true;affected=$n}|ConvertTo-Json -Compress";
+// success set. Query reads inside a provider transaction that is then rolled back, and its output
+// goes through ConvertTo-Json with depth 5; execute wraps the statement in a committed transaction.
+var script=mode=="test"?"$c=[Data.Odbc.OdbcConnection]::new($env:DATABASEFORGE_ODBC);$c.Open();$v=$c.ServerVersion;$c.Close();@{success=$true;serverVersion=$v}|ConvertTo-Json -Compress":mode=="query"?"$c=[Data.Odbc.OdbcConnection]::new($env:DATABASEFORGE_ODBC);$c.Open();$t=$c.BeginTransaction();$q=$c.CreateCommand();$q.Transaction=$t;$q.CommandText=$env:DATABASEFORGE_SQL;$a=New-Object Data.DataTable;$a.Load($q.ExecuteReader());$t.Rollback();$c.Close();@{success=$true;rows=$a.Rows.Count;data=$a}|ConvertTo-Json -Depth 5 -Compress":"$c=[Data.Odbc.OdbcConnection]::new($env:DATABASEFORGE_ODBC);$c.Open();$t=$c.BeginTransaction();$q=$c.CreateCommand();$q.Transaction=$t;$q.CommandText=$env:DATABASEFORGE_SQL;$n=$q.ExecuteNonQuery();$t.Commit();$c.Close();@{success=$true;affected=$n}|ConvertTo-Json -Compress";
 // With $ErrorActionPreference set to Stop, any failure is caught and written to the error stream,
 // and the process exits with code 1. On failure the result from Command.Run is returned as is; on
 // success its output becomes the JSON printed by the script.
@@ -201,6 +201,11 @@ static string Decode(string value)=>value?.StartsWith("SQLITE::")==true?Uri.Unes
 /// "my db(1)" becomes "my_db_1_".
 /// </summary>
 static string Safe(string value)=>string.Concat(value.Select(c=>char.IsLetterOrDigit(c)||c=='-'||c=='.'||c=='_'?c:'_'));
+/// <summary>
+/// The Safe file stem, a dash, the first eight hex digits of the SHA-256 of the full path and a dash, so
+/// databases sharing a name in other folders, or a stem that extends this one, do not match.
+/// </summary>
+static string BackupPrefix(string file)=>Safe(Path.GetFileNameWithoutExtension(file))+"-"+Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(file))))[..8]+"-";
 /// <summary>
 /// Binary units are used; for example, 1572864 bytes is 1.5 MB, and 500 bytes prints as 500 B.
 /// </summary>
